@@ -121,7 +121,7 @@ public partial class UploadWindow : Window
 
         var result = await ApiService.UploadDocumentAsync(sessionKey, CurrentFilePath!, docType, isSecret);
 
-        if (result.success)
+        if (result.Success)
         {
             // The delete choice is stored only after a successful upload, so a cancel or a failure
             // leaves the saved setting unchanged.
@@ -139,7 +139,7 @@ public partial class UploadWindow : Window
         }
         else
         {
-            MessageBox.Show(result.message, "Fehler beim Upload");
+            MessageBox.Show(result.Message, "Fehler beim Upload");
             btnUpload.IsEnabled = true;
             btnUpload.Content = "Hochladen";
         }

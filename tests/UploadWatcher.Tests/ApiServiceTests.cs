@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
@@ -108,7 +109,7 @@ namespace UploadWatcher.Tests
             Assert.Equal((saved.SystemUrl, saved.Email, saved.EncryptedPassword, saved.Role, saved.DeleteAfterUpload),
                 (loaded.SystemUrl, loaded.Email, loaded.EncryptedPassword, loaded.Role, loaded.DeleteAfterUpload));
 
-            string file = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SyreNo", "settings.json");
+            string file = Directory.GetFiles(System.Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "settings.json", SearchOption.AllDirectories).Single();
             File.WriteAllText(file, "{ kaputt");
             loaded = SettingsManager.Load();
             Assert.Equal(("", "", "", "", false), (loaded.SystemUrl, loaded.Email, loaded.EncryptedPassword, loaded.Role, loaded.DeleteAfterUpload));

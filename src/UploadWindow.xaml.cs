@@ -46,7 +46,7 @@ public partial class UploadWindow : Window
 
         cmbSessions.ItemsSource = allSessions;
 
-        var view = (CollectionView)CollectionViewSource.GetDefaultView(cmbSessions.ItemsSource);
+        var view = CollectionViewSource.GetDefaultView(cmbSessions.ItemsSource);
         // Matches Key, Customer or Plate as a case-insensitive substring; a null field never
         // matches and empty text shows every entry.
         view.Filter = item =>
@@ -67,7 +67,7 @@ public partial class UploadWindow : Window
     {
         if (cmbSessions.ItemsSource != null)
         {
-            var view = (CollectionView)CollectionViewSource.GetDefaultView(cmbSessions.ItemsSource);
+            var view = CollectionViewSource.GetDefaultView(cmbSessions.ItemsSource);
             // The filter reads the combo box text each time, so it has to be re-run on every
             // keystroke.
             view.Refresh();
